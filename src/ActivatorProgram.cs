@@ -132,8 +132,8 @@ namespace SpaceAreaProInstaller
 				Assembly licenseAssembly = Assembly.LoadFrom(licenseExe);
 				Type serviceType = licenseAssembly.GetType("SpaceAreaLicense.LicenseService", true);
 				object service = Activator.CreateInstance(serviceType, new object[] { "SPACE_AREA_PRO" });
-				MethodInfo validateMethod = serviceType.GetMethod("Activate", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-				object validation = validateMethod.Invoke(service, new object[] { username, password });
+				MethodInfo activateMethod = serviceType.GetMethod("Activate", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+				object validation = activateMethod.Invoke(service, new object[] { username, password });
 
 				if (IsValid(validation))
 				{
